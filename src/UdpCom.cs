@@ -23,7 +23,7 @@ namespace ScratchAgent
         private UdpClient udp_command;
         private UdpClient udp_data;
         private const int PORT_COMMAND = 28810;
-        private const int PORT_DATA = 28820;
+        public const int PORT_DATA = 28820;
 
         private IPAddress remoteAddress = IPAddress.Any;
         private List<byte> udpPool = new List<byte>();
@@ -59,9 +59,6 @@ namespace ScratchAgent
                     IPEndPoint ep = new IPEndPoint(IPAddress.Any, PORT_COMMAND);
                     byte[] receiveBytes = udp_command.EndReceive(ar, ref ep);
                     remoteAddress = ep.Address;
-                    // Every datagram, commands included, is appended to udpPool before the text
-                    // check, so command text also sits in the pool.
-                    udpPool.AddRange(receiveBytes);
                     // Encoding.Default is the system ANSI code page, so the command match assumes
                     // ASCII text.
                     string str = Encoding.Default.GetString(receiveBytes);
@@ -75,9 +72,15 @@ namespace ScratchAgent
                             {
                             }
                         }
+                        else if (str == "COMMAND_HID_CONNECT")
+                        {
+                            mode = Mode.HID;
+                            HidCom.instance.Connect();
+                        }
                     }
                     else
                     {
+                        udpPool.AddRange(receiveBytes);
                         if (mode == Mode.Serial)
                         {
                             byte[] buf = Global.PickCommand(ref udpPool);
@@ -88,13 +91,12 @@ namespace ScratchAgent
                         }
                         else if (mode == Mode.HID)
                         {
-                            // HID sends only once 64 bytes are buffered; clearing the whole pool
-                            // drops any bytes past the first 64, e.g. 100 buffered bytes send 0 to
-                            // 63 and lose 64 to 99.
+                            // HID sends only once 64 bytes are buffered; only those 64 leave the
+                            // pool, and the rest stays for the next report.
                             if (udpPool.ToArray().Length >= 64)
                             {
                                 byte[] bytes = udpPool.ToArray();
-                                udpPool.Clear();
+                                udpPool.RemoveRange(0, 64);
 
                                 byte[] hidwrite = new byte[64];
                                 for (int i = 0; i < hidwrite.Length; i++)
