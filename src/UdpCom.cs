@@ -93,7 +93,7 @@ namespace ScratchAgent
                         {
                             // HID sends only once 64 bytes are buffered; only those 64 leave the
                             // pool, and the rest stays for the next report.
-                            if (udpPool.ToArray().Length >= 64)
+                            if (udpPool.Count >= 64)
                             {
                                 byte[] bytes = udpPool.ToArray();
                                 udpPool.RemoveRange(0, 64);
