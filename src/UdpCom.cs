@@ -68,9 +68,7 @@ namespace ScratchAgent
                         if (str == "COMMAND_USB_CONNECT")
                         {
                             mode = Mode.Serial;
-                            if (SerialCom.instance.Connect())
-                            {
-                            }
+                            SerialCom.instance.Connect();
                         }
                         else if (str == "COMMAND_HID_CONNECT")
                         {
